@@ -1,0 +1,10 @@
+using System;
+using System.Diagnostics;
+
+namespace Shared
+{
+    internal static class DiagnosticsUtil
+    {
+        public static Action<TraceEventType, string> TraceEventHandler { get; set; }
+    }
+}
