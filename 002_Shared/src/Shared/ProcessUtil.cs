@@ -26,7 +26,7 @@ namespace Shared
         public static bool IsIllustratorRunning(int sessionId, string softwareLocation, bool notifyUser)
         {
             // The Launcher in Staging is left to the bootstrapper's own checks.
-            var softwareFolder = Path.GetFullPath(softwareLocation).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            var softwareFolder = softwareLocation.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             var stagingFolder = Path.Combine(softwareFolder, "Staging") + Path.DirectorySeparatorChar;
             var illustratorProcess = Process.GetProcesses().
                                              FirstOrDefault(process =>
