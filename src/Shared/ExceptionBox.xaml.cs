@@ -6,7 +6,7 @@ using System.Windows.Interop;
 namespace Shared
 {
 	/// <summary>
-	/// Interaction logic for Exceptionbox.xaml
+	/// Interaction logic for ExceptionBox.xaml
 	/// </summary>
 	public partial class ExceptionBox : Window
 	{
