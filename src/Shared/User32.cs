@@ -75,8 +75,7 @@ namespace Shared
 
         public static int GetWindowThreadId(IntPtr hWnd)
         {
-            int dummy = 0;
-            return GetWindowThreadProcessId(hWnd, out dummy);
+            return GetWindowThreadProcessId(hWnd, out _);
         }
 
         #endregion // GetWindowThreadId
@@ -85,9 +84,9 @@ namespace Shared
 
         public static String GetWindowClassName(IntPtr hWnd)
         {
-            var cls = new StringBuilder(256);
-            GetClassName(hWnd, cls, cls.Capacity);
-            return cls.ToString();
+            var className = new StringBuilder(256);
+            GetClassName(hWnd, className, className.Capacity);
+            return className.ToString();
         }
 
         #endregion // GetWindowClassName
@@ -107,9 +106,9 @@ namespace Shared
 
         public static String GetWindowText(IntPtr hWnd)
         {
-            var tit = new StringBuilder(256);
-            GetWindowText(hWnd, tit, tit.Capacity);
-            return tit.ToString();
+            var text = new StringBuilder(256);
+            GetWindowText(hWnd, text, text.Capacity);
+            return text.ToString();
         }
 
         #endregion // GetWindowText
