@@ -33,7 +33,7 @@ namespace Shared
 
                 #region load
 
-                result.ConfigurationFile = new FileInfo(Path.Combine(configFolderPath, string.Format("{0}.settings", "ZXpress")));
+                result.ConfigurationFile = new FileInfo(Path.Combine(configFolderPath, "ZXpress.settings"));
                 if (!result.ConfigurationFile.Exists)
                     throw new Exception(string.Format("File '{0}' does not exist or is inaccessible.", result.ConfigurationFile.FullName));
                 var documentElement = XElement.Load(result.ConfigurationFile.FullName);
@@ -108,7 +108,7 @@ namespace Shared
                 {
                     if (!Directory.Exists(result.SoftwareLocation))
                         Directory.CreateDirectory(result.SoftwareLocation);
-                    var traceListener = new TextWriterTraceListener(Path.Combine(result.SoftwareLocation, String.Format("{0}.log", "ZXpress")));
+                    var traceListener = new TextWriterTraceListener(Path.Combine(result.SoftwareLocation, "ZXpress.log"));
                     Trace.Listeners.Add(traceListener);
                 }
 

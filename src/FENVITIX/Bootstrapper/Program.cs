@@ -199,14 +199,14 @@ namespace FENVITIX.Bootstrapper
             }
         }
 
-        #endregion // update-stage-woker
+        #endregion // update-stage-worker
 
         #region trace-event
 
         private static void TraceEvent(TraceEventType eventType, string message)
         {
-            Trace.WriteLine(string.Format("{0:yyyy-MM-dd HH:mm:ss} [{1}]-[{2}]: {3}",
-                                          DateTime.Now, "ZXpress", eventType, message));
+            Trace.WriteLine(string.Format("{0:yyyy-MM-dd HH:mm:ss} [ZXpress]-[{1}]: {2}",
+                                          DateTime.Now, eventType, message));
         }
 
         #endregion // trace-event
@@ -281,7 +281,7 @@ namespace FENVITIX.Bootstrapper
             {
                 RemotingUtil.RegisterIpcClientChannel();
 
-                var serverExecutableName = string.Format("{0}", "fenvitixLauncher");
+                var serverExecutableName = "fenvitixLauncher";
                 var ipcPortName = string.Format("{0}:{1}", serverExecutableName, CurrentProcess.SessionId);
                 var remoteObjectUri = string.Format("ipc://{0}/{1}.{2}.{3}.{4}.rem", ipcPortName,
                                                                                     typeof(RemotingUtil.ServiceObject).FullName,
@@ -452,7 +452,7 @@ namespace FENVITIX.Bootstrapper
             try
             {
                 var fileInfo= new FileInfo(Path.Combine(Path.Combine(ConfigurationSettings.SoftwareLocation, "Staging"),
-                                                        string.Format("{0}.exe", "fenvitixLauncher")));
+                                                        "fenvitixLauncher.exe"));
                 var needsToBeUpdated = ((!fileInfo.Exists) && (autoUpdateInfo != null));
                 if (autoUpdateInfo != null)
                 {
@@ -534,7 +534,7 @@ namespace FENVITIX.Bootstrapper
                 if (canonicalConfigurationFile.Exists)
                     canonicalConfigurationFile.Delete();
                 var assembly = Assembly.LoadFile(localInstallInfo.FileInfo.FullName);
-                var applicationManifestFileName = string.Format("{0}.App.config", "FENVITIX.Launcher");
+                var applicationManifestFileName = "FENVITIX.Launcher.App.config";
                 using (var stream = assembly.GetManifestResourceStream(applicationManifestFileName))
                 using (var streamReader = new StreamReader(stream))
                 using (var streamWriter = File.CreateText(canonicalConfigurationFile.FullName))
